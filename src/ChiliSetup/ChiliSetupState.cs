@@ -1,8 +1,5 @@
 namespace ChiliSetup {
   public enum Page { Welcome, Disc, Folder, Options, Install, Done, Uninstall }
-  public enum DiscVerdict { None, Ok, NotFound, Cso, NotIso, NotPspFile, NotPspFolder,
-                            WrongId, OtherProgram, Incomplete, Unreadable }
-  public enum FolderVerdict { Ok, Update, Invalid, Drive, NotEmpty, NotWritable, NoSpace, Running }
   public enum Device { None, Mouse, Keyboard, Pad }
   public enum HotKind { Button, Primary, Toggle, Field, Slider, Mute, Rail, Choice }
 

@@ -138,7 +138,7 @@ namespace ChiliLauncher {
         }
 
         // The primary-menu card: a torn, scratchy top edge and rounded bottom corners.
-        public static Geometry Card(Rect r, double radius) {
+        public static Geometry Card(Rect r, double radius = 12) {
             var g = new StreamGeometry();
             var n = new Rng(0x7EA4ED6E);
             using (var c = g.Open()) {

@@ -375,6 +375,18 @@ namespace ChiliSetup
         private static extern bool MoveFileEx(string from, string to, int flags);
     }
 
+    // The outcome of an install: the exit code, the sentence shown for it, the
+    // folder, whether an earlier installation was updated, and what went wrong
+    // without failing it.
+    public sealed class InstallResult
+    {
+        public int Code;
+        public string Message = "";
+        public string Dir;
+        public bool Update;
+        public readonly List<string> Warnings = new List<string>();
+    }
+
     // The outcome of an uninstall.
     public sealed class UninstallResult
     {

@@ -103,7 +103,7 @@ namespace ChiliSetup
 
         // For process exit: waits out the fade on this thread before the buffers
         // are given back.
-        public void StopNow(double seconds)
+        public void StopNow(double seconds = 0.3)
         {
             Player current;
             lock (this) { current = player; player = null; generation++; }

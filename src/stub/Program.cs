@@ -179,7 +179,7 @@ namespace ChiliSetup
                 Log.Error("there is nothing to install: the payload is missing or damaged");
                 return 6;
             }
-            var r = Disc.Check(a.Iso, interactive: false);
+            var r = Disc.Check(a.Iso, pictures: false);
             Log.Line("disc " + r.Path + ": " + (r.Ok ? "accepted" : r.Verdict + " (" + r.Message + ")") +
                 ", id " + (r.Id.Length > 0 ? r.Id : "-") +
                 ", BOOT.BIN " + r.BootSize + " bytes fnv1a64 " + r.BootHash.ToString("x16"));
