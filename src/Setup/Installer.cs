@@ -86,7 +86,7 @@ namespace ChiliSetup
                     if (Cancel) return RollBack(result, dir, stage, created, "cancelled while writing");
                     Progress(done, total, f.Path);
                     byte[] bytes = payload.Read(f);               // throws DamagedException on a mismatch
-                    string at = Path.Combine(stage, f.Path.Replace('/', '\\'));
+                    string at = Path.Combine(stage, f.Path.Replace('/', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(Path.GetDirectoryName(at));
                     using (FileStream wrote = new FileStream(at, FileMode.Create, FileAccess.Write, FileShare.None, 1048576))
                         wrote.Write(bytes, 0, bytes.Length);
@@ -111,8 +111,8 @@ namespace ChiliSetup
                 Progress(total, total, "");
                 foreach (KeyValuePair<string, PayloadFile> item in staged.Concat(made.Select(m => new KeyValuePair<string, PayloadFile>(m.Path, m))))
                 {
-                    string src = Path.Combine(stage, item.Key.Replace('/', '\\'));
-                    string target = Path.Combine(dir, item.Key.Replace('/', '\\'));
+                    string src = Path.Combine(stage, item.Key.Replace('/', Path.DirectorySeparatorChar));
+                    string target = Path.Combine(dir, item.Key.Replace('/', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     if (!MoveFileEx(src, target, MoveFlags))
                     {
@@ -149,11 +149,11 @@ namespace ChiliSetup
                         {
                             // HD loading files of the earlier installation stay
                             // where they are and stay listed while they exist.
-                            string stray = Path.Combine(dir, f.Path.Replace('/', '\\'));
+                            string stray = Path.Combine(dir, f.Path.Replace('/', Path.DirectorySeparatorChar));
                             if (File.Exists(stray)) { record.Files.Add(f); carried.Add(f.Path); }
                             continue;
                         }
-                        string path = Path.Combine(dir, f.Path.Replace('/', '\\'));
+                        string path = Path.Combine(dir, f.Path.Replace('/', Path.DirectorySeparatorChar));
                         try { if (File.Exists(path)) { File.Delete(path); Log.Line("removed " + f.Path + " (not in this version)"); } }
                         catch (Exception e) { Log.Line("could not remove " + f.Path + ": " + e.Message); }
                     }

@@ -184,7 +184,7 @@ namespace ChiliSetup
             // the same disc, unpacked into a folder
             string unpacked = Path.Combine(dir, "unpacked");
             foreach (KeyValuePair<string, byte[]> kv in DiscFiles("ULUS-10216", new byte[0], true))
-                Write(Path.Combine(unpacked, kv.Key.Replace('/', '\\')), kv.Value);
+                Write(Path.Combine(unpacked, kv.Key.Replace('/', Path.DirectorySeparatorChar)), kv.Value);
             r = Disc.Check(unpacked, false);
             Check("a disc folder with an empty BOOT.BIN: 'differs'", r.Verdict == DiscVerdict.OtherProgram && r.IsFolder, r.Verdict.ToString());
             r = Disc.Check(Path.Combine(unpacked, "PSP_GAME", "SYSDIR"), false);
@@ -426,11 +426,11 @@ namespace ChiliSetup
             bool byteWise = true;
             foreach (PayloadFile f in p.Files)
             {
-                string src = f.Part == "hd_loading" ? Path.Combine(hd, f.Path.Substring(16).Replace('/', '\\')) :
+                string src = f.Part == "hd_loading" ? Path.Combine(hd, f.Path.Substring(16).Replace('/', Path.DirectorySeparatorChar)) :
                     f.Part == "setup" ? Path.Combine(su, f.Path.Substring(6)) :
                     f.Part == "template" ? Path.Combine(dir, f.Path.Substring(9)) :
                     f.Path == "licenses/OFL-fonts.txt" ? Path.Combine(Env.Temp, "OFL-fonts.txt") :
-                    Path.Combine(dir, f.Path.Replace('/', '\\'));
+                    Path.Combine(dir, f.Path.Replace('/', Path.DirectorySeparatorChar));
                 if (!p.Read(f).SequenceEqual(File.ReadAllBytes(src))) { byteWise = false; Console.WriteLine("  differs: " + f.Path); }
             }
             Check("every file comes back byte for byte", byteWise, null);
@@ -526,11 +526,11 @@ namespace ChiliSetup
                 @"mods\my_pack\textures\0000000000000001.png",
                 // the settings file: the update keeps its disc and its other settings
                 "ChiliNative.ini"
-            };
-            Write(Path.Combine(dir, @"saves\PSP\SAVEDATA\ULUS10216DATA00\made_up.txt"), "a made-up save");
-            Write(Path.Combine(dir, @"saves\PSP\SAVEDATA\ULUS10216DATA00\PARAM.SFO"), new byte[16]);
-            Write(Path.Combine(dir, @"art\logo.png"), new byte[] { 137, 80, 78, 71 });
-            Write(Path.Combine(dir, @"mods\my_pack\textures\0000000000000001.png"), new byte[] { 1 });
+            }.Select(x => x.Replace('\\', Path.DirectorySeparatorChar)).ToArray();
+            Write(Path.Combine(dir, mine[0]), "a made-up save");
+            Write(Path.Combine(dir, mine[1]), new byte[16]);
+            Write(Path.Combine(dir, mine[2]), new byte[] { 137, 80, 78, 71 });
+            Write(Path.Combine(dir, mine[3]), new byte[] { 1 });
             // ... and one of its own settings, so the update has something to keep
             File.WriteAllText(Path.Combine(dir, "ChiliNative.ini"), ini.Replace("BufferMs=80", "BufferMs=120"));
             List<string> sums = mine.Select(f => Util.Sha256File(Path.Combine(dir, f))).ToList();
@@ -565,7 +565,8 @@ namespace ChiliSetup
             UninstallResult ur = Uninstaller.Run(dir, false, null);
             List<string> left = Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories).Select(x => x.Substring(dir.Length + 1)).OrderBy(x => x).ToList();
             // the folder is kept for the player's own files
-            string[] want = new string[] { "art", @"art\logo.png", "ChiliNative.ini", "launcher.ini", "logs", @"logs\setup.log", "mods", @"mods\my_pack", @"mods\my_pack\textures", @"mods\my_pack\textures\0000000000000001.png", "saves", @"saves\PSP", @"saves\PSP\SAVEDATA", @"saves\PSP\SAVEDATA\ULUS10216DATA00", @"saves\PSP\SAVEDATA\ULUS10216DATA00\made_up.txt", @"saves\PSP\SAVEDATA\ULUS10216DATA00\PARAM.SFO" };
+            string[] want = new string[] { "art", @"art\logo.png", "ChiliNative.ini", "launcher.ini", "logs", @"logs\setup.log", "mods", @"mods\my_pack", @"mods\my_pack\textures", @"mods\my_pack\textures\0000000000000001.png", "saves", @"saves\PSP", @"saves\PSP\SAVEDATA", @"saves\PSP\SAVEDATA\ULUS10216DATA00", @"saves\PSP\SAVEDATA\ULUS10216DATA00\made_up.txt", @"saves\PSP\SAVEDATA\ULUS10216DATA00\PARAM.SFO" }
+                .Select(x => x.Replace('\\', Path.DirectorySeparatorChar)).ToArray();
             Check("uninstall: only the player's files are left", ur.Code == 0 && left.SequenceEqual(want.OrderBy(x => x), StringComparer.OrdinalIgnoreCase), string.Join(", ", left));
             Check("uninstall: the save is byte for byte the same", Util.Sha256File(Path.Combine(dir, mine[0])) == sums[0], null);
             Check("uninstall: the shortcuts and the Apps entry are gone", !Directory.Exists(Env.StartMenuFolder) && Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\ChiliConCarnagePC-Test") == null, null);

@@ -196,14 +196,14 @@ namespace ChiliSetup
                     var payload2 = Payload.Open(payload.Source);
                     foreach (var f in payload2.Part("setup"))
                     {
-                        string to = Path.Combine(root, f.Path.Substring("setup/".Length).Replace('/', '\\'));
+                        string to = Path.Combine(root, f.Path.Substring("setup/".Length).Replace('/', Path.DirectorySeparatorChar));
                         Directory.CreateDirectory(Path.GetDirectoryName(to));
                         File.WriteAllBytes(to, payload2.Read(f));
                     }
                     payload2.Forget();
                     extracted = root;
                 }
-                string rel = payload.MusicTool.Substring(payload.MusicTool.StartsWith("setup/") ? 6 : 0).Replace('/', '\\');
+                string rel = payload.MusicTool.Substring(payload.MusicTool.StartsWith("setup/") ? 6 : 0).Replace('/', Path.DirectorySeparatorChar);
                 string path = Path.Combine(root, rel);
                 if (!File.Exists(path)) { Log.Line("music: the tool " + payload.MusicTool + " is not in the payload"); return null; }
                 return path;

@@ -85,6 +85,8 @@ namespace ChiliSetup {
 
     public static string SelfPath {
       get {
+        // Under Mono the main module is the runtime itself.
+        if (Type.GetType("Mono.Runtime") != null) return typeof(Env).Assembly.Location;
         try { return Process.GetCurrentProcess().MainModule.FileName; }
         catch { return typeof(Env).Assembly.Location; }   // mixed-mode or hosted edge cases
       }

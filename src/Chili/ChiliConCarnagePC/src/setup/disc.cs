@@ -302,14 +302,14 @@ namespace ChiliSetup
             public FolderSource(string r) { root = r; }
             public long? Size(string inside)
             {
-                string p = Path.Combine(root, inside.Replace('/', '\\'));
+                string p = Path.Combine(root, inside.Replace('/', Path.DirectorySeparatorChar));
                 return File.Exists(p) ? new FileInfo(p).Length : (long?)null;
             }
             public byte[] Read(string inside, long limit)
             {
                 long? size = Size(inside);
                 if (size == null || size > limit) return null;
-                return File.ReadAllBytes(Path.Combine(root, inside.Replace('/', '\\')));
+                return File.ReadAllBytes(Path.Combine(root, inside.Replace('/', Path.DirectorySeparatorChar)));
             }
         }
 

@@ -128,7 +128,7 @@ namespace ChiliSetup
         public static bool SameOrInside(string path, string folder)
         {
             if (path == null || folder == null) return false;
-            string a = path.TrimEnd('\\') + "\\", b = folder.TrimEnd('\\') + "\\";
+            string a = path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, b = folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return a.StartsWith(b, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -141,7 +141,7 @@ namespace ChiliSetup
             while (!string.IsNullOrEmpty(p) && !Directory.Exists(p)) p = Path.GetDirectoryName(p);
             if (string.IsNullOrEmpty(p)) return -1;
             ulong caller, total, all;
-            if (!GetDiskFreeSpaceEx(p.TrimEnd('\\') + "\\", out caller, out total, out all)) return -1;
+            if (!GetDiskFreeSpaceEx(p.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, out caller, out total, out all)) return -1;
             return (long)Math.Min(caller, (ulong)long.MaxValue);
         }
 
