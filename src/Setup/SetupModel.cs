@@ -132,7 +132,7 @@ namespace ChiliSetup
 
         static string Name(Typeface t)
         {
-            return t.FontFamily.Source + (t.Weight != System.Windows.FontWeights.Normal ? " " + t.Weight : "");
+            return t.FontFamily.Source;
         }
     }
 }

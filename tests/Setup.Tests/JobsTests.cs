@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -113,6 +115,25 @@ namespace ChiliSetup
             InstallResult r = i.Run();
             Assert.Equal(8, r.Code);
             Assert.False(Directory.Exists(Path.Combine(Root, "Game")));
+        }
+
+        [Fact]
+        public void An_installation_the_game_runs_from_is_not_updated()
+        {
+            string dir = Path.Combine(Root, "Game"), game = Path.Combine(dir, "ChiliConCarnage.exe");
+            Directory.CreateDirectory(dir);
+            // A program of this machine's, running under the game's name.
+            File.Copy("/bin/sleep", game);
+            using (Process running = Process.Start(new ProcessStartInfo(game, "30") { UseShellExecute = false }))
+            {
+                try
+                {
+                    InstallResult r = new Installer(Payload.Open(Packed()), new InstallOptions { Dir = dir, Disc = MadeUpDisc() }).Run();
+                    Assert.Equal(7, r.Code);
+                    Assert.Equal("Close the game and the launcher first.", r.Message);
+                }
+                finally { running.Kill(); }
+            }
         }
 
         // ---- the installed uninstaller -----------------------------------------
