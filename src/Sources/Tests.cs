@@ -120,6 +120,10 @@ namespace ChiliSetup
             string added = IniEdit.SetDiscPath("[Render]\r\nScale=2\r\n", @"E:\c.iso");
             Check("a file without [Disc] gets one", added.EndsWith("\r\n[Disc]\r\nPath=E:\\c.iso\r\n"), added);
             Check("a live Path is seen", Packer.LiveDiscPath(written) && !Packer.LiveDiscPath(DefaultIni), null);
+            string mine = DefaultIni.Replace("\n\n[Audio]", "\nPath=mine.iso\n\n[Audio]");
+            Check("a live Path is replaced, not added to",
+                IniEdit.SetDiscPath(written, @"E:\c.iso") == written.Replace(@"D:\My Games\Chili.iso", @"E:\c.iso")
+                && IniEdit.SetDiscPath(mine, "new.iso") == mine.Replace("mine.iso", "new.iso"), IniEdit.SetDiscPath(mine, "new.iso"));
             Check("a disc inside the game's folder is written relative",
                 IniEdit.DiscValue(@"C:\Games\CCC\disc\game.iso", @"C:\Games\CCC") == @"disc\game.iso"
                 && IniEdit.DiscValue(@"D:\x.iso", @"C:\Games\CCC") == @"D:\x.iso", null);
