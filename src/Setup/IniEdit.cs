@@ -9,7 +9,7 @@ namespace ChiliSetup
     // after the section header, and without a [Disc] section a new one is appended.
     public static class IniEdit
     {
-        static readonly Regex live = new Regex(@"(?ms)(^\[Disc\][^\[]*?^)[ \t]*Path[ \t]*=[^\r\n]*");
+        static readonly Regex live = new Regex(@"(?ms)(^\[Disc\][^\[]*?^)Path=[^\r\n]*");
         static readonly Regex example = new Regex(@"(?ms)(^\[Disc\][^\[]*?^); ?Path=[^\r\n]*");
 
         public static string SetDiscPath(string text, string disc)
