@@ -39,7 +39,7 @@ namespace ChiliSetup
             if (problems.Count > 0)
             {
                 foreach (var p in problems) output.WriteLine("[pack] REFUSED: " + p);
-                return 2;
+                return Exit.BadArguments;
             }
             var timer = Stopwatch.StartNew();
             var entries = new List<PayloadFile>();
@@ -155,7 +155,7 @@ namespace ChiliSetup
             output.WriteLine(string.Format(CultureInfo.InvariantCulture, "[pack] wrote {0} ({1:N0} bytes, stub {2:N0}) in {3:0.0} s; every file read back and checked",
                 outFull, outLength, stubLength, timer.Elapsed.TotalSeconds));
             output.WriteLine("[pack] sha256 " + Util.Sha256File(outFull));
-            return 0;
+            return Exit.Done;
         }
 
         // Which folder a package file belongs in, by where it is.

@@ -42,10 +42,10 @@ namespace ChiliSetup
         {
             get
             {
-                if (Verdict == FolderVerdict.Ok || Verdict == FolderVerdict.Update) return 0;
-                if (Verdict == FolderVerdict.NoSpace) return 5;
-                if (Verdict == FolderVerdict.Running) return 7;
-                return 4;
+                if (Verdict == FolderVerdict.Ok || Verdict == FolderVerdict.Update) return Exit.Done;
+                if (Verdict == FolderVerdict.NoSpace) return Exit.NoSpace;
+                if (Verdict == FolderVerdict.Running) return Exit.Running;
+                return Exit.FolderRefused;
             }
         }
     }

@@ -69,7 +69,7 @@ namespace ChiliSetup
             catch (Exception e)
             {
                 Log.Error("the folder cannot be made: " + e.Message);
-                result.Code = 4; result.Message = "This folder cannot be written.";
+                result.Code = Exit.FolderRefused; result.Message = "This folder cannot be written.";
                 return result;
             }
 
@@ -118,7 +118,7 @@ namespace ChiliSetup
                     {
                         string reason = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()).Message;
                         Log.Error("could not write " + target + ": " + reason);
-                        result.Code = 8; result.Message = "Could not write " + Path.GetFileName(target) + ".";
+                        result.Code = Exit.WriteFailed; result.Message = "Could not write " + Path.GetFileName(target) + ".";
                         TryDelete(stage);
                         return result;
                     }
@@ -243,7 +243,7 @@ namespace ChiliSetup
                 if (!string.IsNullOrEmpty(options.Disc)) Remembered.Set("LastIso", Util.Full(options.Disc) ?? options.Disc);
                 Log.Line(string.Format(CultureInfo.InvariantCulture, "installed in {0:0.0} s", clock.Elapsed.TotalSeconds));
 
-                result.Code = 0;
+                result.Code = Exit.Done;
                 CopyLog(dir);
                 return result;
             }
@@ -251,21 +251,21 @@ namespace ChiliSetup
             {
                 Log.Error("the installer's data is damaged: " + e.Message);
                 RollBack(result, dir, stage, created, "damaged");
-                result.Code = 6; result.Message = "The installer's data is damaged. Download it again.";
+                result.Code = Exit.Damaged; result.Message = "The installer's data is damaged. Download it again.";
                 return result;
             }
             catch (IOException e) when (IsDiskFull(e))
             {
                 Log.Error("disk full: " + e.Message);
                 RollBack(result, dir, stage, created, "disk full");
-                result.Code = 5; result.Message = "Not enough free space on " + Path.GetPathRoot(dir).TrimEnd('\\') + ".";
+                result.Code = Exit.NoSpace; result.Message = "Not enough free space on " + Path.GetPathRoot(dir).TrimEnd('\\') + ".";
                 return result;
             }
             catch (Exception e)
             {
                 Log.Error(e.GetType().Name + ": " + e.Message);
                 RollBack(result, dir, stage, created, "failed");
-                result.Code = e is UnauthorizedAccessException || e is IOException ? 8 : 9;
+                result.Code = e is UnauthorizedAccessException || e is IOException ? Exit.WriteFailed : Exit.Other;
                 result.Message = (e is UnauthorizedAccessException || e is IOException) ? "This folder cannot be written." : "The installation failed.";
                 return result;
             }
@@ -285,7 +285,7 @@ namespace ChiliSetup
             // A folder this Setup made is removed.
             if (created) TryDelete(dir);
             Log.Line("rolled back (" + why + "): the stage was removed" + (created ? ", and the folder Setup had made" : "; the earlier installation is as it was"));
-            result.Code = 1; result.Message = "Nothing was installed.";
+            result.Code = Exit.Cancelled; result.Message = "Nothing was installed.";
             return result;
         }
 

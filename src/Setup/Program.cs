@@ -55,7 +55,7 @@ namespace ChiliSetup
             {
                 Console_();
                 Console.Error.WriteLine("Setup: " + a.Problem);
-                return 2;
+                return Exit.BadArguments;
             }
             // Before anything that reads the home status: the check-up mode
             // and the setup window are not allowed to come near the real
@@ -147,7 +147,7 @@ namespace ChiliSetup
             {
                 Log.Error(e.ToString());
                 if (a.Pack || a.Test || a.Screenshot != null) Console.Error.WriteLine(e);
-                return 9;
+                return Exit.Other;
             }
             finally { Env.RemoveTemp(); }
         }
@@ -161,14 +161,14 @@ namespace ChiliSetup
             try
             {
                 var p = Payload.Open(Env.SelfPath);
-                if (p == null) { Console.WriteLine("no payload"); return 6; }
+                if (p == null) { Console.WriteLine("no payload"); return Exit.Damaged; }
                 Console.WriteLine("# Chili Con Carnage PC " + p.Version + ", built " + p.Built +
                     ", music " + (p.MusicTool ?? "none") + " " + p.MusicArgs);
                 foreach (var f in p.Files)
                     Console.WriteLine(f.Part + " " + f.Raw.ToString(CultureInfo.InvariantCulture) + " " + f.Path);
-                return 0;
+                return Exit.Done;
             }
-            catch (Exception e) { Console.WriteLine("damaged: " + e.Message); return 6; }
+            catch (Exception e) { Console.WriteLine("damaged: " + e.Message); return Exit.Damaged; }
         }
 
         /// <summary>--silent: installs or uninstalls, prints and exits.</summary>
@@ -177,13 +177,13 @@ namespace ChiliSetup
             if (payload == null)
             {
                 Log.Error("there is nothing to install: the payload is missing or damaged");
-                return 6;
+                return Exit.Damaged;
             }
             var r = Disc.Check(a.Iso, pictures: false);
             Log.Line("disc " + r.Path + ": " + (r.Ok ? "accepted" : r.Verdict + " (" + r.Message + ")") +
                 ", id " + (r.Id.Length > 0 ? r.Id : "-") +
                 ", BOOT.BIN " + r.BootSize + " bytes fnv1a64 " + r.BootHash.ToString("x16"));
-            if (!r.Ok) return 3;
+            if (!r.Ok) return Exit.DiscRefused;
 
             var opt = new InstallOptions
             {
@@ -257,7 +257,7 @@ namespace ChiliSetup
             var w = new SetupWindow(m, payload)
             {
                 UninstallDir = uninstaller ? m.Dir : null,
-                ExitCode = 1
+                ExitCode = Exit.Cancelled
             };
             Log.Line("window " + w.View.Width + "x" + w.View.Height + " units");
 

@@ -521,14 +521,14 @@ namespace ChiliSetup
             installer = null;
             M.Ask = null;
             ExitCode = r.Code;
-            if (r.Code == 1)
+            if (r.Code == Exit.Cancelled)
             {
                 M.RolledBack = true;
                 View.InvalidateVisual();
                 return;
             }
             M.Result = r;
-            if (r.Code == 5 || r.Code == 7 || r.Code == 4)
+            if (r.Code == Exit.NoSpace || r.Code == Exit.Running || r.Code == Exit.FolderRefused)
             {
                 // Back to the folder page, which shows why and lets the user pick again.
                 M.Result = null;

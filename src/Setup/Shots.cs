@@ -162,7 +162,7 @@ namespace ChiliSetup
                 new State { Name = "06_not_installed", Prepare = m =>
                 {
                     m.Page = Page.Done; folderOk(m);
-                    m.Result = new InstallResult { Code = 8, Dir = dir,
+                    m.Result = new InstallResult { Code = Exit.WriteFailed, Dir = dir,
                         Message = "Could not write ChiliConCarnage.exe." };
                 } },
 

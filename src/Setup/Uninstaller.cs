@@ -20,7 +20,7 @@ namespace ChiliSetup
             InstallRecord record = string.IsNullOrEmpty(dir) ? null : InstallRecord.Load(dir);
             if (record == null)
             {
-                r.Code = 4;
+                r.Code = Exit.FolderRefused;
                 r.Message = "There is no installation here.";
                 Log.Error("uninstall " + dir + ": no install.manifest");
                 return r;
@@ -110,7 +110,7 @@ namespace ChiliSetup
             catch (Exception e)
             {
                 Log.Error("could not remove " + file + ": " + e.Message);
-                if (r.Code == 0) { r.Code = 8; r.Message = "Could not remove " + Path.GetFileName(file) + "."; }
+                if (r.Code == 0) { r.Code = Exit.WriteFailed; r.Message = "Could not remove " + Path.GetFileName(file) + "."; }
             }
         }
 
