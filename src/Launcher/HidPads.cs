@@ -75,8 +75,8 @@ namespace ChiliLauncher {
     public void Attach(IntPtr hwnd) {
       try {
         var devs = new RawInputDevice[] {
-          new RawInputDevice { UsagePage = 0x01, Usage = 0x04, Flags = RidevDevNotify, Target = hwnd },
-          new RawInputDevice { UsagePage = 0x01, Usage = 0x05, Flags = RidevDevNotify, Target = hwnd },
+          new RawInputDevice { UsagePage = DesktopPage, Usage = 0x04, Flags = RidevDevNotify, Target = hwnd },
+          new RawInputDevice { UsagePage = DesktopPage, Usage = 0x05, Flags = RidevDevNotify, Target = hwnd },
         };
         if (RegisterRawInputDevices(devs, (uint)devs.Length, (uint)Marshal.SizeOf(typeof(RawInputDevice))))
           window = hwnd;
@@ -145,11 +145,11 @@ namespace ChiliLauncher {
           Seen.Add(label + " (XInput reports it)");
           return null;
         }
-        if (vendor == 0x045E) {
+        if (vendor == PsPad.MicrosoftVendor) {
           Seen.Add(label + " (an Xbox controller: read through XInput)");
           return null;
         }
-        if (vendor != 0x054C) {
+        if (vendor != PsPad.Vendor) {
           Seen.Add(label + " (neither an Xbox nor a PlayStation controller: not read)");
           return null;
         }
@@ -197,7 +197,7 @@ namespace ChiliLauncher {
     const int HIDP_VALUE_CAPS_SIZE = 72;   // the size of HIDP_VALUE_CAPS
 
     static bool Value(Device d, ushort usage, IntPtr report, uint length, out int value, out int min, out int max) {
-      value = 0; min = 0; max = WmInput;
+      value = 0; min = 0; max = 255;
       KeyValuePair<int, int> r;
       if (d.Ranges.TryGetValue(usage, out r)) { min = r.Key; max = r.Value; }
       uint v;
@@ -208,7 +208,7 @@ namespace ChiliLauncher {
 
     // An analogue axis as the 0..255 the game is given, whatever range it is on this device.
     static byte Scale(int value, int min, int max) {
-      if (max <= min) { min = 0; max = WmInput; }
+      if (max <= min) { min = 0; max = 255; }
       double t = (value - min) / (double)(max - min);
       return (byte)Math.Max(0, Math.Min(255, Math.Round(t * 255.0)));
     }

@@ -13,7 +13,7 @@ namespace ChiliLauncher {
     public ushort Pid;
   }
 
-  public static class Surface {
+  public static class PadButtons {
     public const ushort PadUp = 1 << 0, PadDown = 1 << 1, PadLeft = 1 << 2,
       PadRight = 1 << 3, PadStart = 1 << 4, PadBack = 1 << 5, PadLS = 1 << 6,
       PadRS = 1 << 7, PadLB = 1 << 8, PadRB = 1 << 9, PadA = 1 << 12,

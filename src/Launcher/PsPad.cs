@@ -79,25 +79,25 @@ namespace ChiliLauncher {
         public static PadState ToState(Raw raw, ushort pid, int index = 0) {
             ushort xb = 0;
             uint b = raw.Buttons;
-            if ((b & (1u << 0)) != 0) xb |= 0x4000;
-            if ((b & (1u << 1)) != 0) xb |= 0x1000;
-            if ((b & (1u << 2)) != 0) xb |= 0x2000;
-            if ((b & (1u << 3)) != 0) xb |= 0x8000;
-            if ((b & (1u << 4)) != 0) xb |= 0x0100;
-            if ((b & (1u << 5)) != 0) xb |= 0x0200;
-            if ((b & (1u << 8)) != 0) xb |= 0x0020;
-            if ((b & (1u << 9)) != 0) xb |= 0x0010;
-            if ((b & (1u << 10)) != 0) xb |= 0x0040;
-            if ((b & (1u << 11)) != 0) xb |= 0x0080;
+            if ((b & (1u << 0)) != 0) xb |= PadButtons.PadX;
+            if ((b & (1u << 1)) != 0) xb |= PadButtons.PadA;
+            if ((b & (1u << 2)) != 0) xb |= PadButtons.PadB;
+            if ((b & (1u << 3)) != 0) xb |= PadButtons.PadY;
+            if ((b & (1u << 4)) != 0) xb |= PadButtons.PadLB;
+            if ((b & (1u << 5)) != 0) xb |= PadButtons.PadRB;
+            if ((b & (1u << 8)) != 0) xb |= PadButtons.PadBack;
+            if ((b & (1u << 9)) != 0) xb |= PadButtons.PadStart;
+            if ((b & (1u << 10)) != 0) xb |= PadButtons.PadLS;
+            if ((b & (1u << 11)) != 0) xb |= PadButtons.PadRS;
             switch (raw.Hat) {
-            case 0: xb |= 0x0001; break;               // N
-            case 1: xb |= 0x0009; break;               // NE
-            case 2: xb |= 0x0008; break;               // E
-            case 3: xb |= 0x000A; break;               // SE
-            case 4: xb |= 0x0002; break;               // S
-            case 5: xb |= 0x0006; break;               // SW
-            case 6: xb |= 0x0004; break;               // W
-            case 7: xb |= 0x0005; break;               // NW
+            case 0: xb |= PadButtons.PadUp; break;               // N
+            case 1: xb |= PadButtons.PadUp | PadButtons.PadRight; break;               // NE
+            case 2: xb |= PadButtons.PadRight; break;               // E
+            case 3: xb |= PadButtons.PadDown | PadButtons.PadRight; break;               // SE
+            case 4: xb |= PadButtons.PadDown; break;               // S
+            case 5: xb |= PadButtons.PadDown | PadButtons.PadLeft; break;               // SW
+            case 6: xb |= PadButtons.PadLeft; break;               // W
+            case 7: xb |= PadButtons.PadUp | PadButtons.PadLeft; break;               // NW
             }
 
             byte lt = raw.L2, rt = raw.R2;

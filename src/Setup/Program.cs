@@ -475,23 +475,23 @@ namespace ChiliSetup
                 Log.Line("selftest: the payload has no music tool; the music checks are skipped");
 
             // ---- page 2, a controller: Start goes to where the folder is picked
-            foreach (var x in PadPress(16)) yield return x; // Start
+            foreach (var x in PadPress(PadButtons.PadStart)) yield return x;
             yield return Until(() => m.Page == Page.Folder && !m.FolderChecking && m.Folder != null,
                 15, "the controller's Start: page 3, the folder checked");
             Check(m.FolderOk, "the folder is taken: " + m.Dir + " " +
                 (m.Folder != null ? m.Folder.Verdict + " " + m.Folder.Message : ""));
 
             // ---- page 3 → the settings ------------------------------------
-            foreach (var x in PadPress(16)) yield return x; // Start
+            foreach (var x in PadPress(PadButtons.PadStart)) yield return x;
             yield return Until(() => m.Page == Page.Options, 3, "Start again: page 4");
 
             // Move down until the launch switch has the focus.
             for (int i = 0; i < 12 && w.View.FocusId != "toggle_launch"; i++)
-                foreach (var x in PadPress(2)) yield return x; // D-pad down
+                foreach (var x in PadPress(PadButtons.PadDown)) yield return x;
             Check(w.View.FocusId == "toggle_launch", "the D-pad reaches 'Open the launcher when done'");
 
             // A switches it off.
-            foreach (var x in PadPress(4096)) yield return x; // A
+            foreach (var x in PadPress(PadButtons.PadA)) yield return x;
             Check(!m.Launch && m.HdLoading && m.Desktop && m.StartMenu,
                 "A switches it off; the other three stay on");
 

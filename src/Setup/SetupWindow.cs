@@ -41,8 +41,8 @@ namespace ChiliSetup
         private double nextRepeat;
         private int repeatDir;
         private ushort lastButtons;
-        private const ushort A = 4096, B = 8192, X = 16384, Y = 32768, Start = 16;
-        private const ushort Up = 1, Down = 2, PadLeft = 4, PadRight = 8;
+        private const ushort A = PadButtons.PadA, B = PadButtons.PadB, X = PadButtons.PadX, Y = PadButtons.PadY, Start = PadButtons.PadStart;
+        private const ushort Up = PadButtons.PadUp, Down = PadButtons.PadDown, PadLeft = PadButtons.PadLeft, PadRight = PadButtons.PadRight;
         private const int Stick = 16000;
         private int volumeDir;
         private double nextVolume;
@@ -109,8 +109,8 @@ namespace ChiliSetup
 
         private IntPtr WindowMessage(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (message == 0x00FF) hid.Input(lParam);          // WM_INPUT
-            else if (message == 0x00FE) hid.Scan();            // WM_INPUT_DEVICE_CHANGE
+            if (message == HidPads.WmInput) hid.Input(lParam);
+            else if (message == HidPads.WmInputDeviceChange) hid.Scan();
             return IntPtr.Zero;
         }
 
