@@ -48,15 +48,15 @@ namespace ChiliSetup
             foreach (var pair in files)
             {
                 var info = new FileInfo(pair.Value);
-                string sha1 = Util.Sha256File(pair.Value);
-                var e = new PayloadFile { Path = pair.Key, Part = PartOf(pair.Key), Raw = info.Length, Sha256 = sha1 };
+                string hash = Util.Sha256File(pair.Value);
+                var e = new PayloadFile { Path = pair.Key, Part = PartOf(pair.Key), Raw = info.Length, Sha256 = hash };
                 if (info.Length > 0)
                 {
                     int index;
-                    if (!blobOf.TryGetValue(sha1, out index))
+                    if (!blobOf.TryGetValue(hash, out index))
                     {
                         index = blobSources.Count;
-                        blobOf[sha1] = index;
+                        blobOf[hash] = index;
                         blobSources.Add(pair.Value);
                     }
                     e.Blob = index;
@@ -73,9 +73,9 @@ namespace ChiliSetup
                 {
                     byte[] raw = File.ReadAllBytes(blobSources[i]);
                     raws[i] = raw.Length;
-                    byte[] new_ = null;
-                    try { new_ = Lzms.Pack(raw); } catch { new_ = null; }
-                    if (new_ != null && new_.Length < raw.Length) { packed[i] = new_; algorithms[i] = "lzms"; }
+                    byte[] compressed = null;
+                    try { compressed = Lzms.Pack(raw); } catch { compressed = null; }
+                    if (compressed != null && compressed.Length < raw.Length) { packed[i] = compressed; algorithms[i] = "lzms"; }
                     else { packed[i] = raw; algorithms[i] = "store"; }
                     // prove the blob inflates: the last thing that would be a shame at release time
                     if (algorithms[i] == "lzms")
@@ -146,9 +146,9 @@ namespace ChiliSetup
             File.Move(tmp, outFull);
 
             // prove it: read every file back from the result
-            var back_payload = Payload.Open(outFull);
-            foreach (var file in back_payload.Files) back_payload.Read(file);
-            back_payload.Forget();
+            var readBack = Payload.Open(outFull);
+            foreach (var file in readBack.Files) readBack.Read(file);
+            readBack.Forget();
             long outLength = new FileInfo(outFull).Length;
             foreach (var group in entries.GroupBy(f => f.Part))
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture, "[pack] part {0}: {1} files, {2:N0} bytes", group.Key, group.Count(), group.Sum(f => f.Raw)));

@@ -30,9 +30,9 @@ namespace ChiliLauncher
             var glow = new RectangleGeometry(new Rect(r.X - 4, r.Y - 44, r.Width + 8, 44 + r.Height * 0.5));
             glow.Freeze();
             dc.PushClip(glow);
-            var hueat = new RadialGradientBrush(Pal.A(Pal.HotOrange, 0.30 + 0.10 * tall), Pal.A(Pal.HotOrange, 0));
-            hueat.Freeze();
-            dc.DrawEllipse(hueat, null, new Point(r.X + r.Width / 2, r.Y - 5), r.Width * 0.5, 30);
+            var heat = new RadialGradientBrush(Pal.A(Pal.HotOrange, 0.30 + 0.10 * tall), Pal.A(Pal.HotOrange, 0));
+            heat.Freeze();
+            dc.DrawEllipse(heat, null, new Point(r.X + r.Width / 2, r.Y - 5), r.Width * 0.5, 30);
             dc.Pop();
 
             var tongues = Tongues(r, time);
@@ -66,9 +66,9 @@ namespace ChiliLauncher
             var run = r.Width - 14;
             for (var i = 0; i < n; i++)
             {
-                var layer = tongueWidths[i % tongueWidths.Length];
-                var w = run * layer / sum;
-                var depth = (layer - 0.6) / (maxW - 0.6);
+                var relative = tongueWidths[i % tongueWidths.Length];
+                var w = run * relative / sum;
+                var depth = (relative - 0.6) / (maxW - 0.6);
                 var f = 0.5 + 0.30 * Math.Sin(time * (5.1 + 1.3 * (i % 4)) + i * 2.4) + 0.20 * Math.Sin(time * (9.7 + 1.1 * (i % 3)) + i * 1.1);
                 var lean = (0.06 + 0.24 * Math.Sin(time * 3.4 + i * 0.85)) * w;
                 t[i] = new Tongue

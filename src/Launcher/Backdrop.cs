@@ -15,7 +15,7 @@ namespace ChiliLauncher {
 
             w = Math.Max(16, w);
             h = Math.Max(16, h);
-            double effect = Math.Min(w / 1280.0, h / 720.0);
+            double scale = Math.Min(w / 1280.0, h / 720.0);
 
             // --- sky occlusion: soft holes punched by a few big formless shapes ---
             const int cell = 8;
@@ -27,10 +27,10 @@ namespace ChiliLauncher {
             for (int i = 0; i < 60; i++) {
                 double cx = noise.Next() * w;
                 double cy = noise.Next() * h;
-                double rx = noise.Range(20, 140) * effect;
+                double rx = noise.Range(20, 140) * scale;
                 double ry = rx * noise.Range(0.55, 1.0);
                 double depth = noise.Range(0.08, 0.28);
-                double margin = 40 * effect;
+                double margin = 40 * scale;
                 double rx2 = rx + margin, ry2 = ry + margin;
                 int c0 = Math.Max(0, (int)((cx - rx2) / cell));
                 int c1 = Math.Min(gw - 1, (int)((cx + rx2) / cell) + 1);
@@ -82,7 +82,7 @@ namespace ChiliLauncher {
                     conv.CopyPixels(td, tw * 4, 0);
                 } catch { td = null; }
             }
-            double texScale = td != null ? tw / (512.0 * effect) : 0;   // full tile is ~512 px on 720p
+            double texScale = td != null ? tw / (512.0 * scale) : 0;   // full tile is ~512 px on 720p
 
             var px = new int[w * h];
             uint grain = 0x9E3779B9;

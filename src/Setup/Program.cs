@@ -33,7 +33,7 @@ namespace ChiliSetup
             }
         }
 
-        static void Console_()
+        static void OpenConsole()
         {
             try
             {
@@ -53,7 +53,7 @@ namespace ChiliSetup
             var a = Args.Parse(argv);
             if (a.Problem != null)
             {
-                Console_();
+                OpenConsole();
                 Console.Error.WriteLine("Setup: " + a.Problem);
                 return Exit.BadArguments;
             }
@@ -71,7 +71,7 @@ namespace ChiliSetup
                 : uninst ? (a.Silent ? "uninstall silent" : "uninstall")
                 : a.Silent ? "silent" : "window";
 
-            if (a.Pack || a.Test || a.List || a.Screenshot != null) Console_();
+            if (a.Pack || a.Test || a.List || a.Screenshot != null) OpenConsole();
             if (a.List) return List();
 
             // --pack, --test and --screenshot are not installations: they do
@@ -271,7 +271,7 @@ namespace ChiliSetup
 
             w.Loaded += (s, e) =>
             {
-                try { Log.Line("monitor scale " + (VisualTreeHelper_Dpi(w) * 100).ToString("0", CultureInfo.InvariantCulture) + " %"); }
+                try { Log.Line("monitor scale " + (MonitorScale(w) * 100).ToString("0", CultureInfo.InvariantCulture) + " %"); }
                 catch { }
             };
             app.DispatcherUnhandledException += (s, e) =>
@@ -287,7 +287,7 @@ namespace ChiliSetup
             return a.SelfTest ? SelfTest.Failures : w.ExitCode;
         }
 
-        static double VisualTreeHelper_Dpi(System.Windows.Window w)
+        static double MonitorScale(System.Windows.Window w)
         {
             return System.Windows.Media.VisualTreeHelper.GetDpi(w).DpiScaleX;
         }

@@ -34,10 +34,10 @@ namespace ChiliSetup
             Env.Home = Path.Combine(root, "home");
             try
             {
-                Lzms_();
-                Json_();
-                Args_();
-                Ini_();
+                Packing();
+                ManifestJson();
+                CommandLine();
+                SettingsFile();
                 Discs(root, iso);
                 Folders(root);
                 MusicLoop();
@@ -60,7 +60,7 @@ namespace ChiliSetup
         }
 
         // ---- the packing ----------------------------------------------------
-        static void Lzms_()
+        static void Packing()
         {
             Random rng = new Random(7);
             byte[] noise = new byte[300000];
@@ -77,7 +77,7 @@ namespace ChiliSetup
         }
 
         // ---- the manifest's JSON --------------------------------------------
-        static void Json_()
+        static void ManifestJson()
         {
             object back = Json.Read(Json.Write(new Dictionary<string, object>
             {
@@ -92,7 +92,7 @@ namespace ChiliSetup
         }
 
         // ---- the command line -----------------------------------------------
-        static void Args_()
+        static void CommandLine()
         {
             Check("--silent without --iso is refused", Args.Parse(new string[] { "--silent" }).Problem != null, null);
             Check("an unknown argument is refused", Args.Parse(new string[] { "--whatever" }).Problem != null, null);
@@ -107,7 +107,7 @@ namespace ChiliSetup
         }
 
         // ---- the settings file's [Disc] Path ---------------------------------
-        static void Ini_()
+        static void SettingsFile()
         {
             string written = IniEdit.SetDiscPath(DefaultIni, @"D:\My Games\Chili.iso");
             Check("[Disc] Path is written over the commented example",
@@ -303,8 +303,8 @@ namespace ChiliSetup
 
             // ---- no loop points: the last block against the first, equal power ----
             short[] flat = new short[4000]; for (int i = 0; i < flat.Length; i++) flat[i] = 1000;
-            Track notrack = new Track(); notrack.Samples = flat; notrack.Channels = 1; notrack.Rate = 1000;
-            Looper l3 = new Looper(notrack);
+            Track unlooped = new Track(); unlooped.Samples = flat; unlooped.Channels = 1; unlooped.Rate = 1000;
+            Looper l3 = new Looper(unlooped);
             short[] g3 = new short[12000]; l3.Fill(g3, g3.Length);
             bool bounded = g3.All(x => x >= 990 && x <= 1420) && l3.Wraps >= 3;
             Check("without loop points: an equal-power crossfade of 250 ms, no sample far off",

@@ -193,14 +193,14 @@ namespace ChiliSetup
                 {
                     Directory.CreateDirectory(root);
                     // a payload of its own, so its cache is not the caller's
-                    var payload2 = Payload.Open(payload.Source);
-                    foreach (var f in payload2.Part("setup"))
+                    var own = Payload.Open(payload.Source);
+                    foreach (var f in own.Part("setup"))
                     {
                         string to = Path.Combine(root, f.Path.Substring("setup/".Length).Replace('/', Path.DirectorySeparatorChar));
                         Directory.CreateDirectory(Path.GetDirectoryName(to));
-                        File.WriteAllBytes(to, payload2.Read(f));
+                        File.WriteAllBytes(to, own.Read(f));
                     }
-                    payload2.Forget();
+                    own.Forget();
                     extracted = root;
                 }
                 string rel = payload.MusicTool.Substring(payload.MusicTool.StartsWith("setup/") ? 6 : 0).Replace('/', Path.DirectorySeparatorChar);
