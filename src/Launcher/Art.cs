@@ -93,7 +93,7 @@ namespace ChiliLauncher
             {
                 c.BeginFigure(new Point(r.X + 2, baseY + rise * 0.5), true, true);
 
-                var cp = new Point(r.X + 0.5 + 1.5 * a, baseY - 8 * 1 - 3 * (0.5 + 0.5 * Math.Sin(time * 7.3)));
+                var cp = new Point(r.X + 0.5 + 1.5 * a, baseY - 8 - 3 * (0.5 + 0.5 * Math.Sin(time * 7.3)));
                 c.BezierTo(new Point(r.X - 3, baseY + rise * 0.3), new Point(r.X - 3 + a, baseY - 1), cp, true, true);
                 var bend = new Point(t[0].Left, baseY + 1 - 2.5 * (0.5 + 0.5 * Math.Sin(time * 6.1 + 4)));
                 c.BezierTo(new Point(cp.X + 3, cp.Y + 6), new Point(bend.X - 1, bend.Y - 4), bend, true, true);

@@ -212,8 +212,7 @@ namespace ChiliSetup
 
         static int SilentUninstall(Args a)
         {
-            var setupDir = Path.GetDirectoryName(Env.SelfPath);
-            var dir = setupDir;
+            var dir = Path.GetDirectoryName(Env.SelfPath);
             if (!string.IsNullOrEmpty(a.Dir)) dir = Util.Full(a.Dir);
             var r = Uninstaller.Run(dir, a.RemoveSaves, progress: null);
             Log.Line("exit " + r.Code + (r.Message.Length > 0 ? " (" + r.Message + ")" : ""));

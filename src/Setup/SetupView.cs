@@ -145,14 +145,14 @@ namespace ChiliSetup
                 }
                 return;
             }
-            Hot h = M.Ask != null ? HitTest(p) : HitTest(p);
+            Hot h = HitTest(p);
             string id = h != null && h.Enabled ? h.Id : null;
             if (id != hoverId)
             {
                 hoverId = id;
                 InvalidateVisual();
             }
-            Cursor = id != null ? System.Windows.Input.Cursors.Hand : null;
+            Cursor = id != null ? Cursors.Hand : null;
         }
 
         protected override void OnMouseLeave(MouseEventArgs e)
@@ -217,7 +217,7 @@ namespace ChiliSetup
             {
                 if (M.MusicOn)
                 {
-                    SliderMoved("volume", (M.Volume + (e.Delta > 0 ? 5 : -5)) / 100.0 - 0);
+                    SliderMoved("volume", (M.Volume + (e.Delta > 0 ? 5 : -5)) / 100.0);
                 }
             }
         }
@@ -267,8 +267,7 @@ namespace ChiliSetup
 
         public List<Hot> FocusOrder()
         {
-            var list = hots.Where(delegate(Hot h) { return h.Enabled && (M.Ask == null || h.Kind == HotKind.Choice); }).OrderBy(delegate(Hot h) { return h.Order; }).ToList();
-            return list;
+            return hots.Where(delegate(Hot h) { return h.Enabled && (M.Ask == null || h.Kind == HotKind.Choice); }).OrderBy(delegate(Hot h) { return h.Order; }).ToList();
         }
 
         public void MoveFocus(int delta)
@@ -424,7 +423,7 @@ namespace ChiliSetup
             Art.CrossedChilies(dc, 26, 30, 62, false);
             Tx.Outlined(dc, "CHILI CON CARNAGE", Faces.Display, 44, 100, 18, Pal.LogoFill, 4, 3, 4, 0.6);
             double w = Tx.Width("CHILI CON CARNAGE", Faces.Display, 44);
-            Tx.Outlined(dc, M.Uninstaller ? "PC" : "PC", Faces.Display, 26, 100 + w + 12, 36, Pal.B(Pal.Chili), 3, 2, 3, 0.5);
+            Tx.Outlined(dc, "PC", Faces.Display, 26, 100 + w + 12, 36, Pal.B(Pal.Chili), 3, 2, 3, 0.5);
             Tx.DrawRight(dc, M.Version, Faces.Numbers, 16, Pal.B(Pal.Gold), 1000, 22);
             if (M.Icon0 != null && !M.Uninstaller)
             {
@@ -802,7 +801,6 @@ namespace ChiliSetup
 
         void Progress(DrawingContext dc, Rect r, double fraction, double t, bool burning)
         {
-            var outer = new Rect(r.X, r.Y, r.Width, r.Height);
             double k = r.X + r.Width * fraction;
             if (burning && fraction > 0.02 && WindowActive && !Static)
             {
@@ -812,10 +810,10 @@ namespace ChiliSetup
             {
                 Art.Flames(dc, new Rect(Math.Max(r.X, k - 90), r.Y, Math.Min(90, k - r.X), r.Height), 1.3);
             }
-            Art.Capsule(dc, outer, Pal.B(Pal.Ink, 0.85), Pal.P(Pal.Cream, 1.5, 0.45));
+            Art.Capsule(dc, r, Pal.B(Pal.Ink, 0.85), Pal.P(Pal.Cream, 1.5, 0.45));
             if (fraction > 0)
             {
-                double wf = Math.Max((r.Height - 6), (r.Width - 6) * fraction);
+                double wf = Math.Max(r.Height - 6, (r.Width - 6) * fraction);
                 var inner = new Rect(r.X + 3, r.Y + 3, wf, r.Height - 6);
                 Art.Capsule(dc, inner, Pal.ComboFill(r.X, r.Width), null);
                 dc.DrawRoundedRectangle(null, Pal.P(Pal.White, 1.2, 0.35), new Rect(inner.X + 4, inner.Y + 2.5, Math.Max(0, inner.Width - 8), 0.1), 0, 0);
