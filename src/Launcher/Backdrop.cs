@@ -53,7 +53,7 @@ namespace ChiliLauncher {
             // --- palette as per-channel lookup tables ---
             const int steps = 1024;
             var pr = new float[steps + 1]; var pg = new float[steps + 1]; var pb = new float[steps + 1];
-            System.Windows.Media.Color[] stops = { Pal.Flame, Pal.Ember, Pal.Rust, Pal.RustDark };
+            Color[] stops = { Pal.Flame, Pal.Ember, Pal.Rust, Pal.RustDark };
             double[] at = { 0.0, 0.50, 0.80, 1.0 };
             for (int i = 0; i <= steps; i++) {
                 double t = (double)i / steps;
@@ -76,7 +76,7 @@ namespace ChiliLauncher {
             int tw = 0, th = 0; byte[] td = null;
             if (tile != null) {
                 try {
-                    var conv = new FormatConvertedBitmap(tile, System.Windows.Media.PixelFormats.Bgr32, null, 0);
+                    var conv = new FormatConvertedBitmap(tile, PixelFormats.Bgr32, null, 0);
                     tw = conv.PixelWidth; th = conv.PixelHeight;
                     td = new byte[tw * th * 4];
                     conv.CopyPixels(td, tw * 4, 0);
@@ -132,7 +132,7 @@ namespace ChiliLauncher {
                 }
             }
 
-            var bmp = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null, px, w * 4);
+            var bmp = BitmapSource.Create(w, h, 96, 96, PixelFormats.Bgr32, null, px, w * 4);
             bmp.Freeze();
             return bmp;
         }
@@ -149,9 +149,9 @@ namespace ChiliLauncher {
                     c.LineTo(new Point(x, r.Top + n.Range(-6, 8)), true, false);
                 }
                 c.LineTo(new Point(r.Right, r.Bottom - radius), true, false);
-                c.ArcTo(new Point(r.Right - radius, r.Bottom), new Size(radius, radius), 0, false, System.Windows.Media.SweepDirection.Clockwise, true, false);
+                c.ArcTo(new Point(r.Right - radius, r.Bottom), new Size(radius, radius), 0, false, SweepDirection.Clockwise, true, false);
                 c.LineTo(new Point(r.Left + radius, r.Bottom), true, false);
-                c.ArcTo(new Point(r.Left, r.Bottom - radius), new Size(radius, radius), 0, false, System.Windows.Media.SweepDirection.Clockwise, true, false);
+                c.ArcTo(new Point(r.Left, r.Bottom - radius), new Size(radius, radius), 0, false, SweepDirection.Clockwise, true, false);
             }
             g.Freeze();
             return g;
@@ -207,7 +207,7 @@ namespace ChiliLauncher {
         // comes back unchanged.
         public static BitmapSource Soft(BitmapSource picture, double sigma) {
             try {
-                var conv = new FormatConvertedBitmap(picture, System.Windows.Media.PixelFormats.Pbgra32, null, 0);
+                var conv = new FormatConvertedBitmap(picture, PixelFormats.Pbgra32, null, 0);
                 int w = conv.PixelWidth, h = conv.PixelHeight;
                 var buf = new byte[w * h * 4];
                 conv.CopyPixels(buf, w * 4, 0);
@@ -243,7 +243,7 @@ namespace ChiliLauncher {
                             buf[(y * w + x) * 4 + c] = (byte)Math.Max(0, Math.Min(255, Math.Round(acc)));
                         }
 
-                var outB = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null, buf, w * 4);
+                var outB = BitmapSource.Create(w, h, 96, 96, PixelFormats.Pbgra32, null, buf, w * 4);
                 outB.Freeze();
                 return outB;
             } catch { return picture; }

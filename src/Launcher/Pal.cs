@@ -172,7 +172,7 @@ namespace ChiliLauncher
                 try
                 {
                     var t = new Typeface(new FontFamily(family), style, weight, FontStretches.Normal);
-                    System.Windows.Media.GlyphTypeface gt;
+                    GlyphTypeface gt;
                     if (!t.TryGetGlyphTypeface(out gt)) continue;
                     if (fallback == null) fallback = t;
                     if (System.IO.Path.GetFileNameWithoutExtension(gt.FontUri.LocalPath).ToLowerInvariant() == file) return t;

@@ -61,7 +61,7 @@ namespace ChiliSetup
 
         public void Save(string dir)
         {
-            var o = new System.Collections.Generic.Dictionary<string, object>
+            var o = new Dictionary<string, object>
             {
                 { "product", "Chili Con Carnage PC" },
                 { "version", Version },
@@ -73,7 +73,7 @@ namespace ChiliSetup
                 { "settingsKey", SettingsKey },
                 { "shortcuts", Shortcuts.Cast<object>().ToList() },
                 { "kept", new List<object> { "saves", "ChiliNative.ini", "launcher.ini", "logs", "art", "textures", "texture_dump", "mods (the player's own)" } },
-                { "files", Files.Select(f => (object)new System.Collections.Generic.Dictionary<string, object>
+                { "files", Files.Select(f => (object)new Dictionary<string, object>
                     { { "path", f.Path }, { "part", f.Part }, { "size", f.Raw }, { "sha256", f.Sha256 } }).ToList() }
             };
             File.WriteAllText(Path.Combine(dir, "install.manifest"), Json.Write(o), new System.Text.UTF8Encoding(false));

@@ -75,7 +75,7 @@ namespace ChiliSetup
             View = new SetupView(m);
             Content = View;
             Rect area = SystemParameters.WorkArea;
-            double w = 1024, h = 640;
+            double w = SetupView.W, h = SetupView.H;
             if (area.Width < 1064 || area.Height < 720) { w = 800; h = 500; }
             View.Width = w; View.Height = h;
             SizeToContent = SizeToContent.WidthAndHeight;
@@ -432,7 +432,7 @@ namespace ChiliSetup
 
         private void PickDiscFolder()
         {
-            string p = ChiliLauncher.FolderPicker.Show(handle, "Choose the folder of the disc");
+            string p = FolderPicker.Show(handle, "Choose the folder of the disc");
             if (p != null) CheckDisc(p);
         }
 
@@ -467,7 +467,7 @@ namespace ChiliSetup
 
         private void PickDir()
         {
-            string p = ChiliLauncher.FolderPicker.Show(handle, "Choose the folder");
+            string p = FolderPicker.Show(handle, "Choose the folder");
             if (p == null) return;
             if (Directory.Exists(p) && !Folder.HoldsInstall(p) && Directory.EnumerateFileSystemEntries(p).Any()
                 && !string.Equals(Path.GetFileName(p.TrimEnd('\\')), "Chili Con Carnage PC", StringComparison.OrdinalIgnoreCase))

@@ -213,11 +213,11 @@ namespace ChiliSetup
         /// </summary>
         public static BitmapSource Render(State s, double scale, List<string> texts)
         {
-            var m = new ChiliSetup.SetupModel { Version = Program.Version.StartsWith("0.0") ? "0.9.0" : Program.Version };
+            var m = new SetupModel { Version = Program.Version.StartsWith("0.0") ? "0.9.0" : Program.Version };
             s.Prepare(m);
-            var view = new SetupView(m) { Static = true, Width = 1024, Height = 640 };
-            view.Measure(new Size(1024, 640));
-            view.Arrange(new Rect(0, 0, 1024, 640));
+            var view = new SetupView(m) { Static = true, Width = SetupView.W, Height = SetupView.H };
+            view.Measure(new Size(SetupView.W, SetupView.H));
+            view.Arrange(new Rect(0, 0, SetupView.W, SetupView.H));
             view.UpdateLayout();
             {
                 var drawing = new DrawingVisual();
@@ -236,17 +236,17 @@ namespace ChiliSetup
                 view.ShowFocus = s.Device != Device.Mouse;
             }
 
-            ChiliLauncher.Tx.Log = texts != null ? new List<string>() : null;
+            Tx.Log = texts != null ? new List<string>() : null;
             var v = new DrawingVisual();
             using (var c = v.RenderOpen()) view.Paint(c);
             if (texts != null)
             {
-                texts.AddRange(ChiliLauncher.Tx.Log.Distinct());
-                ChiliLauncher.Tx.Log = null;
+                texts.AddRange(Tx.Log.Distinct());
+                Tx.Log = null;
             }
 
-            var target = new RenderTargetBitmap((int)Math.Round(1024 * scale),
-                                                (int)Math.Round(640 * scale),
+            var target = new RenderTargetBitmap((int)Math.Round(SetupView.W * scale),
+                                                (int)Math.Round(SetupView.H * scale),
                                                 96 * scale, 96 * scale, PixelFormats.Pbgra32);
             target.Render(v);
             target.Freeze();
@@ -257,8 +257,8 @@ namespace ChiliSetup
         {
             Directory.CreateDirectory(outDir);
             Remembered.NoWrites = true;
-            ChiliSetup.Faces.Load();
-            ChiliLauncher.Tx.PixelsPerDip = scale;
+            Faces.Load();
+            Tx.PixelsPerDip = scale;
 
             DiscResult disc = null;
             if (!string.IsNullOrEmpty(iso))
@@ -268,7 +268,7 @@ namespace ChiliSetup
             }
 
             var report = new StringBuilder();
-            report.AppendLine("fonts: " + ChiliSetup.Faces.Loaded + "; scale " + scale.ToString(CultureInfo.InvariantCulture));
+            report.AppendLine("fonts: " + Faces.Loaded + "; scale " + scale.ToString(CultureInfo.InvariantCulture));
 
             var n = 0;
             foreach (var s in All(disc))
