@@ -299,7 +299,7 @@ namespace ChiliSetup
         // empty by a removal. Anything else is never touched.
         public static void RemoveShortcutFolder(string dir)
         {
-            if (string.IsNullOrEmpty(dir) || !string.Equals(Path.GetFileName(dir.TrimEnd('\\')), "Chili Con Carnage PC", StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(dir) || !string.Equals(Path.GetFileName(dir.TrimEnd('\\')), Env.FolderName, StringComparison.OrdinalIgnoreCase))
                 return;
             RemoveIfEmpty(dir);
         }
@@ -342,7 +342,7 @@ namespace ChiliSetup
             catch { }
             long total = 0;
             foreach (PayloadFile f in record.Files) total += f.Raw;
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Env.UninstallKeyName))
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Env.UninstallKeyRoot + Env.UninstallKeyName))
             {
                 key.SetValue("DisplayName", Env.IsTest ? "Chili Con Carnage PC (test)" : "Chili Con Carnage PC");
                 key.SetValue("DisplayVersion", version);
@@ -356,7 +356,7 @@ namespace ChiliSetup
                 key.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             }
-            Log.Line(@"Apps entry HKCU\Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Env.UninstallKeyName);
+            Log.Line(@"Apps entry HKCU\" + Env.UninstallKeyRoot + Env.UninstallKeyName);
         }
 
         public static void CopyLog(string dir)

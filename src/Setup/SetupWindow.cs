@@ -470,8 +470,8 @@ namespace ChiliSetup
             string p = FolderPicker.Show(handle, "Choose the folder");
             if (p == null) return;
             if (Directory.Exists(p) && !Folder.HoldsInstall(p) && Directory.EnumerateFileSystemEntries(p).Any()
-                && !string.Equals(Path.GetFileName(p.TrimEnd('\\')), "Chili Con Carnage PC", StringComparison.OrdinalIgnoreCase))
-                p = Path.Combine(p, "Chili Con Carnage PC");
+                && !string.Equals(Path.GetFileName(p.TrimEnd('\\')), Env.FolderName, StringComparison.OrdinalIgnoreCase))
+                p = Path.Combine(p, Env.FolderName);
             M.Dir = p;
             CheckFolder();
         }
