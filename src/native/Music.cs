@@ -19,7 +19,7 @@ namespace ChiliSetup
         bool ducked;
         string exportedFor;
         int generation;        // a stale export never starts after the disc has changed
-        public const double DuckLevel = 0.5;    // the power level playback drops to while speech is going
+        public const double DuckLevel = 0.5;    // the power level playback drops to behind another window
 
         public Music()
         {

@@ -2,7 +2,7 @@ using System;
 
 namespace ChiliSetup
 {
-    // 16-bit PCM gain for the music: a fade, the ducking while speech is on and
+    // 16-bit PCM gain for the music: a fade, the ducking behind another window and
     // the user's volume, all under one lock. Each level steps towards its target
     // sample by sample.
     public sealed class Gain
@@ -14,7 +14,7 @@ namespace ChiliSetup
         public int Volume = 60;         // the user's, 0 - 100, squared when applied
         public bool Muted;
 
-        public double Duck = 1;        // the speech ducking, multiplied in
+        public double Duck = 1;        // the ducking behind another window, multiplied in
         public double DuckTarget = 1;
         public double DuckPerSecond = 1;
 
