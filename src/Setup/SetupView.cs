@@ -792,8 +792,8 @@ namespace ChiliSetup
             }
             Title(dc, M.Updating ? "Updating…" : "Installing…");
             double frac = M.Total > 0 ? Math.Max(0, Math.Min(1.0, (double)M.Done / M.Total)) : 0;
-            string lab = (M.Done / (1024 * 1024)).ToString("N0", CultureInfo.InvariantCulture) + " of " + Util.Mb(M.Total);
-            Tx.Draw(dc, lab, Faces.Numbers, 17, Pal.B(Pal.Gold), CardX, 252);
+            string amount = (M.Done / (1024 * 1024)).ToString("N0", CultureInfo.InvariantCulture) + " of " + Util.Mb(M.Total);
+            Tx.Draw(dc, amount, Faces.Numbers, 17, Pal.B(Pal.Gold), CardX, 252);
             Progress(dc, new Rect(CardX, 300, CardRight - CardX, 26), frac, t, M.Installing);
             string cur = M.Current ?? "";
             Tx.Draw(dc, cur.Replace('/', '\\'), Faces.Path, 15, Pal.B(Pal.Cream, 0.85), CardX, 344, 470, 1);
