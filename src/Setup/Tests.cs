@@ -290,9 +290,9 @@ namespace ChiliSetup
             // ---- a loop of 20..60: prefix 0..59, then 20..59 round and round ----
             const int from = 20, to = 60;
             short[] ramp = new short[100]; for (int i = 0; i < 100; i++) ramp[i] = (short)i;
-            Track sec = new Track(); sec.Samples = ramp; sec.Channels = 1; sec.Rate = 100; sec.LoopStart = from; sec.LoopEnd = to;
-            Looper l2 = new Looper(sec);
-            short[] got = new short[to + 90]; l2.Fill(got, got.Length);
+            Track rampTrack = new Track(); rampTrack.Samples = ramp; rampTrack.Channels = 1; rampTrack.Rate = 100; rampTrack.LoopStart = from; rampTrack.LoopEnd = to;
+            Looper rampLoop = new Looper(rampTrack);
+            short[] got = new short[to + 90]; rampLoop.Fill(got, got.Length);
             bool ok = true;
             for (int i = 0; i < got.Length; i++)
             {
@@ -304,45 +304,45 @@ namespace ChiliSetup
             // ---- no loop points: the last block against the first, equal power ----
             short[] flat = new short[4000]; for (int i = 0; i < flat.Length; i++) flat[i] = 1000;
             Track unlooped = new Track(); unlooped.Samples = flat; unlooped.Channels = 1; unlooped.Rate = 1000;
-            Looper l3 = new Looper(unlooped);
-            short[] g3 = new short[12000]; l3.Fill(g3, g3.Length);
-            bool bounded = g3.All(x => x >= 990 && x <= 1420) && l3.Wraps >= 3;
+            Looper crossfaded = new Looper(unlooped);
+            short[] mixed = new short[12000]; crossfaded.Fill(mixed, mixed.Length);
+            bool bounded = mixed.All(x => x >= 990 && x <= 1420) && crossfaded.Wraps >= 3;
             Check("without loop points: an equal-power crossfade of 250 ms, no sample far off",
-                bounded, "min " + g3.Min() + " max " + g3.Max() + " wraps " + l3.Wraps);
+                bounded, "min " + mixed.Min() + " max " + mixed.Max() + " wraps " + crossfaded.Wraps);
 
             // ---- gain 50 after 1 s of a 2.5 s fade-in: 0.25 x 0.4 ----
             Gain gain = new Gain(); gain.Volume = 50; gain.Fade = 0;
             gain.FadeTo(1, 2.5);
-            short[] buf2 = new short[1000]; for (int i = 0; i < buf2.Length; i++) buf2[i] = 10000;
-            gain.Apply(buf2, 1000, 1, 1000);
+            short[] samples = new short[1000]; for (int i = 0; i < samples.Length; i++) samples[i] = 10000;
+            gain.Apply(samples, 1000, 1, 1000);
             Check("after 1 s of a 2.5 s fade-in at volume 50 the gain is 0.25 x 0.4",
-                Math.Abs(buf2[999] - 10000 * 0.25 * 0.4) <= 2 && Math.Abs(gain.Fade - 0.4) < 0.002, buf2[999] + " fade " + gain.Fade);
+                Math.Abs(samples[999] - 10000 * 0.25 * 0.4) <= 2 && Math.Abs(gain.Fade - 0.4) < 0.002, samples[999] + " fade " + gain.Fade);
 
             // ---- muted mutes ----
             gain.Muted = true;
-            for (int i = 0; i < buf2.Length; i++) buf2[i] = 10000;
-            gain.Apply(buf2, 1000, 1, 1000);
-            Check("muted is silence", buf2.All(x => x == 0), null);
+            for (int i = 0; i < samples.Length; i++) samples[i] = 10000;
+            gain.Apply(samples, 1000, 1, 1000);
+            Check("muted is silence", samples.All(x => x == 0), null);
             gain.Muted = false; gain.Volume = 100;
 
             // ---- a fade-out of 0.3 s reaches silence, and then nothing more ----
             gain.Fade = 1; gain.FadeTo(0, 0.3);
-            for (int i = 0; i < buf2.Length; i++) buf2[i] = 10000;
-            gain.Apply(buf2, 1000, 1, 1000);
+            for (int i = 0; i < samples.Length; i++) samples[i] = 10000;
+            gain.Apply(samples, 1000, 1, 1000);
             Check("a fade-out over 0.3 s reaches silence and stays there",
-                buf2[299] <= 40 && buf2.Skip(300).All(x => x == 0) && buf2[0] > 9900, buf2[0] + " " + buf2[299]);
+                samples[299] <= 40 && samples.Skip(300).All(x => x == 0) && samples[0] > 9900, samples[0] + " " + samples[299]);
 
             // ---- behind another window: 0.3 s down to half, back up the same way ----
             Gain duck = new Gain(); duck.Volume = 100; duck.Fade = 1; duck.Target = 1;
             duck.DuckTo(0.5, 0.3);
-            for (int i = 0; i < buf2.Length; i++) buf2[i] = 10000;
-            duck.Apply(buf2, 1000, 1, 1000);
-            bool down = buf2[0] > 9900 && Math.Abs(buf2[149] - 5000 - 2500) <= 40 && buf2.Skip(300).All(x => x == 5000);
+            for (int i = 0; i < samples.Length; i++) samples[i] = 10000;
+            duck.Apply(samples, 1000, 1, 1000);
+            bool down = samples[0] > 9900 && Math.Abs(samples[149] - 5000 - 2500) <= 40 && samples.Skip(300).All(x => x == 5000);
             duck.DuckTo(1, 0.3);
-            for (int i = 0; i < buf2.Length; i++) buf2[i] = 10000;
-            duck.Apply(buf2, 1000, 1, 1000);
+            for (int i = 0; i < samples.Length; i++) samples[i] = 10000;
+            duck.Apply(samples, 1000, 1, 1000);
             Check("behind another window the music steps back to half over 0.3 s, and up again",
-                down && buf2.Skip(300).All(x => x == 10000), buf2[0] + " " + buf2[999]);
+                down && samples.Skip(300).All(x => x == 10000), samples[0] + " " + samples[999]);
 
             // ---- the output's own line ----
             long s1, s2, s3;
@@ -555,9 +555,9 @@ namespace ChiliSetup
 
             // ---- a failure before the commit leaves the old one as it was ----
             List<string> before = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(x => x).Select(x => x + Util.Sha256File(x)).ToList();
-            Installer f2 = new Installer(p, new InstallOptions { Dir = dir, Disc = iso });
-            f2.FailAfterStage = "made-up failure";
-            r = f2.Run();
+            Installer failing = new Installer(p, new InstallOptions { Dir = dir, Disc = iso });
+            failing.FailAfterStage = "made-up failure";
+            r = failing.Run();
             Check("a failure before the commit leaves the earlier installation as it was",
                 r.Code != 0 && Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(x => x).Select(x => x + Util.Sha256File(x)).SequenceEqual(before), r.Code + " " + r.Message);
             Installer cancelled = new Installer(p, new InstallOptions { Dir = Path.Combine(root, "cancelled", "Chili Con Carnage PC"), Disc = iso });
