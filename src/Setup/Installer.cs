@@ -20,6 +20,7 @@ namespace ChiliSetup
         readonly InstallOptions options;
         public volatile bool Cancel;
         public string FailAfterStage;        // for the tests
+        bool committed;
 
         public Action<long, long, string> Progress = (a, b, c) => { };
 
@@ -123,6 +124,7 @@ namespace ChiliSetup
                         return result;
                     }
                 }
+                committed = true;
                 Log.Line("committed " + (staged.Count + made.Count) + " files");
 
                 // The manifest, written after the files it lists.
@@ -280,6 +282,13 @@ namespace ChiliSetup
         InstallResult RollBack(InstallResult result, string dir, string stage, bool created, string why)
         {
             TryDelete(stage);
+            // After the commit the files are in the folder and the earlier
+            // installation is gone: they stay, and the failure is reported.
+            if (committed)
+            {
+                Log.Line("failed after the commit (" + why + "): the stage was removed; the files written stay in the folder");
+                return result;
+            }
             // The files reach the folder only at the commit, so before it an
             // existing folder is untouched and the earlier installation stands.
             // A folder this Setup made is removed.

@@ -118,6 +118,18 @@ namespace ChiliSetup
         }
 
         [Fact]
+        public void A_failure_after_the_commit_keeps_the_files_written()
+        {
+            // The settings template, read only after the commit, is damaged.
+            Payload p = Payload.Open(Packed());
+            p.Files.First(f => f.Path == "template/ChiliNative.ini").Sha256 = new string('0', 64);
+            string dir = Path.Combine(Root, "Game");
+            InstallResult r = new Installer(p, new InstallOptions { Dir = dir, Disc = MadeUpDisc() }).Run();
+            Assert.Equal(6, r.Code);
+            Assert.Equal(new string('g', 20000), File.ReadAllText(Path.Combine(dir, "ChiliConCarnage.exe")));
+        }
+
+        [Fact]
         public void An_installation_the_game_runs_from_is_not_updated()
         {
             string dir = Path.Combine(Root, "Game"), game = Path.Combine(dir, "ChiliConCarnage.exe");
