@@ -168,6 +168,7 @@ namespace ChiliSetup
                 if (data[i] != IntPtr.Zero) Marshal.FreeHGlobal(data[i]);
                 headers[i] = data[i] = IntPtr.Zero;
             }
+            wake.Dispose();
         }
 
         struct WaveFormat
